@@ -15,17 +15,17 @@ namespace CustomAction1.Tests
         {
             string dir = Directory.CreateDirectory(Path.Combine(Path.GetTempPath(), Guid.NewGuid().ToString())).FullName;
             Installer installer = Installer.InNewDomain(Path.Combine(dir, "registry"));
-            string expiry = DateTime.Now.AddMonths(3).ToShortDateString();
+            string today = DateTime.Now.ToShortDateString(), expiry = DateTime.Now.AddMonths(3).ToShortDateString();
             string log, again;
             string[] boxes, againBoxes;
 
             Assert.Equal(ActionResult.Success, installer.Run(Data(dir), out log, out boxes));
             Assert.Equal(ActionResult.Success, installer.Run(Data(dir), out again, out againBoxes));
 
-            Assert.Contains("Installation date " + DateTime.Now.ToShortDateString() + " saved in Registry", log);
+            Assert.Contains("Installation date " + today + " saved in Registry", log);
             Assert.StartsWith("My App: Thank you for installing", Assert.Single(boxes));
             Assert.Contains("until " + expiry + ".", boxes[0]);
-            Assert.Contains("Previous installation detected, dated " + DateTime.Now.ToShortDateString(), again);
+            Assert.Contains("Previous installation detected, dated " + today, again);
             Assert.Equal("My App: A previous installation was detected. The expiration date of " + expiry + " will not be changed.", Assert.Single(againBoxes));
         }
 
